@@ -1,0 +1,52 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace Tests
+{
+    /// <summary>Starts the host with a command script, as the README's start command does, and keeps its output.</summary>
+    internal sealed class HostRun
+    {
+        internal static readonly string Root = FindRoot();
+
+        internal HostRun(string commands, string dataDirectory = null)
+        {
+            DataDirectory = dataDirectory ?? Directory.CreateTempSubdirectory("host-").FullName;
+            string script = Path.Combine(DataDirectory, "commands-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(script, commands);
+            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+            string host = Path.Combine(Root, "stubs", "Host", "bin", configuration, "net10.0", "Host.dll");
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string argument in new[] { host, "--data", DataDirectory, script }) start.ArgumentList.Add(argument);
+            using Process process = Process.Start(start);
+            string error = process.StandardError.ReadToEndAsync().Result;
+            Output = process.StandardOutput.ReadToEnd() + error;
+            process.WaitForExit();
+        }
+
+        internal string DataDirectory { get; }
+        internal string Output { get; }
+
+        /// <summary>The lines the last `show` printed.</summary>
+        internal string[] Screen
+        {
+            get
+            {
+                string[] lines = Output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+                int start = Array.LastIndexOf(lines, "== screen ==");
+                return lines.Skip(start + 1).TakeWhile(l => l != "== end ==").Select(l => l.Trim()).ToArray();
+            }
+        }
+
+        /// <summary>The `recv` commands for the events this run sent.</summary>
+        internal string[] Events => Output.Split('\n').Where(l => l.StartsWith("[Photon] RaiseEvent: ")).Select(l => l.Substring("[Photon] RaiseEvent: ".Length).TrimEnd('\r')).ToArray();
+
+        private static string FindRoot()
+        {
+            var directory = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(directory.FullName, "Lorrato.slnx"))) directory = directory.Parent;
+            return directory.FullName;
+        }
+    }
+}
