@@ -95,17 +95,17 @@ namespace Lorrato.RepoMvp
         /// yields HAUL. ROOMS and VALUABLES stay separate here, unlike the combined strategy sum in
         /// AssignTitle.
         /// </summary>
-        internal (string Name, float Value)[] Categories() => new[]
+        internal (string Label, float Points)[] Categories() => new[]
         {
             ("HAUL", Hauling), ("ROOMS", Rooms), ("VALUABLES", Valuables), ("RESCUE", Rescue),
             ("COMBAT", Combat), ("CONTROL", Control), ("SURVIVAL", Survival), ("VERSATILE", Versatility)
         };
 
-        internal (string Name, float Value)[] Deductions() => new[]
+        internal (string Label, float Points)[] Deductions() => new[]
         {
             ("BREAK", BreakagePenalty), ("FF", FriendlyFirePenalty), ("DEATH", DeathPenalty)
         };
-        public string LeadingCategory => Categories().OrderByDescending(entry => entry.Value).First().Name;
+        public string LeadingCategory => Categories().OrderByDescending(entry => entry.Points).First().Label;
     }
 
     /// <summary>Complete level adjudication. Ties are retained; no tie-break stat is invented.</summary>

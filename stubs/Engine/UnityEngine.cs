@@ -44,7 +44,11 @@ namespace UnityEngine
             }
             else if (target is Component component)
             {
-                if (component is Behaviour behaviour) behaviour.SendMessage("OnDestroy");
+                if (component is Behaviour behaviour)
+                {
+                    behaviour.SendMessage("OnDisable");
+                    behaviour.SendMessage("OnDestroy");
+                }
                 component.gameObject.components.Remove(component);
             }
             target.destroyed = true;
@@ -243,6 +247,13 @@ namespace UnityEngine
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+    }
+
+    /// <summary>A contact between two objects: the other object and the impulse of the hit.</summary>
+    public sealed class Collision
+    {
+        public GameObject gameObject { get; set; }
+        public Vector3 impulse { get; set; }
     }
 
     public struct Rect

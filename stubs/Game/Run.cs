@@ -1,6 +1,7 @@
 // Stand-in for the host game's run state: levels, the run manager, saves, the player roster and the
 // static helpers. Only the members the plug-ins read or patch, doing the plain work.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
@@ -32,6 +33,7 @@ public class RunManager : MonoBehaviour
     public Level previousRunLevel;
     public Level levelLobby;
     public Level levelShop;
+    public Level levelMainMenu;
     public List<Level> levels = new List<Level>();
     public List<Level> levelArena = new List<Level>();
     public bool levelIsShop;
@@ -39,13 +41,31 @@ public class RunManager : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    /// <summary>Makes the level current and loads its scene.</summary>
+    /// <summary>Makes the level current, generates it and loads its scene.</summary>
     public void SetLevel(Level level)
     {
         levelPrevious = levelCurrent;
         levelCurrent = level;
         levelIsShop = level == levelShop;
+        LevelGenerator.Instance?.Generate();
         SceneManager.LoadScene(level.name);
+    }
+
+    /// <summary>The master client moves the run to the next level; a lost arena ends the run.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ChangeLevel(bool _completedLevel, bool _levelFailed, Level _nextLevel)
+    {
+        if (_levelFailed && SemiFunc.RunIsArena()) ResetProgress();
+        else if (_completedLevel) levelsCompleted++;
+        SetLevel(_nextLevel);
+    }
+
+    /// <summary>A guest follows the master client to the level it changed to.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateLevel(string _levelName, int _levelsCompleted, bool _gameOver)
+    {
+        levelsCompleted = _levelsCompleted;
+        SetLevel(levels.Concat(levelArena).Concat(new[] { levelLobby, levelShop, levelMainMenu }).First(level => level.name == _levelName));
     }
 
     /// <summary>Clears the run's progress, as the game does when a run ends.</summary>
@@ -82,4 +102,15 @@ public static class SemiFunc
     public static bool RunIsArena() => RunManager.instance.levelArena.Contains(RunManager.instance.levelCurrent);
     public static bool RunIsLevel() => RunManager.instance.levels.Contains(RunManager.instance.levelCurrent);
     public static bool IsMasterClientOrSingleplayer() => !PhotonNetwork.InRoom || PhotonNetwork.OfflineMode || PhotonNetwork.IsMasterClient;
+
+    /// <summary>Called as a scene is left; leaving the game ends the session.</summary>
+    public static void OnSceneSwitch(bool _gameOver, bool _leaveGame)
+    {
+    }
+
+    /// <summary>On the host: a player hits another player with an object.</summary>
+    public static void PlayerShopKeeperPhysObjectHitPlayerHost(PlayerAvatar _attacker, PlayerAvatar _victim, int _damage)
+    {
+        _victim.playerHealth.Hurt(_damage, false);
+    }
 }

@@ -36,7 +36,7 @@ internal static class Program
 
         CreateGame();
         LoadPlugins(Path.Combine(AppContext.BaseDirectory, "plugins"));
-        run.SetLevel(Level("Level - Main Menu"));
+        run.SetLevel(run.levelMainMenu);
         PlayerLoop.RunFrame(FrameSeconds);
 
         TextReader input = commandFile == null ? Console.In : new StreamReader(commandFile);
@@ -63,6 +63,10 @@ internal static class Program
         run = new GameObject("Run Manager").AddComponent<RunManager>();
         new GameObject("Stats Manager").AddComponent<StatsManager>();
         new GameObject("Game Director").AddComponent<GameDirector>();
+        new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        new GameObject("Progression Manager").AddComponent<ProgressionManager>();
+        new GameObject("Round Director").AddComponent<RoundDirector>();
+        run.levelMainMenu = Level("Level - Main Menu", "Main Menu");
         run.levelLobby = Level("Level - Lobby", "Truck");
         run.levelShop = Level("Level - Shop", "Service Station");
         run.levelArena.Add(Level("Level - Arena", "Arena"));
@@ -122,17 +126,18 @@ internal static class Program
             case "save": // save NAME: the host loads this save file
                 StatsManager.instance.saveFileCurrent = rest.Length > 0 ? rest[0] : "";
                 break;
-            case "menu": run.SetLevel(Level("Level - Main Menu")); break;
-            case "lobby": run.SetLevel(run.levelLobby); break;
-            case "shop": run.SetLevel(run.levelShop); break;
-            case "arena": run.SetLevel(run.levelArena[0]); break;
+            case "menu": ChangeLevel(run.levelMainMenu); break;
+            case "lobby": ChangeLevel(run.levelLobby); break;
+            case "shop": ChangeLevel(run.levelShop); break;
+            case "arena": ChangeLevel(run.levelArena[0]); break;
             case "level": // level NAME: a gameplay level
             {
                 Level level = Level("Level - " + string.Join(" ", rest), string.Join(" ", rest));
                 if (!run.levels.Contains(level)) run.levels.Add(level);
-                run.SetLevel(level);
+                ChangeLevel(level);
                 break;
             }
+            case "complete": ChangeLevel(run.levelShop, completed: true); break; // the level is won: on to the shop
             case "kill": Avatar(rest[0]).PlayerDeath(0); break;
             case "rpcdeath": // rpcdeath PLAYER [SENDER]: a PlayerDeathRPC for PLAYER arrives from SENDER (default: PLAYER)
             {
@@ -143,9 +148,9 @@ internal static class Program
             }
             case "revive": Avatar(rest[0]).ReviveAvatar(); break;
             case "steamid": Avatar(rest[0]).steamID = rest.Length > 1 ? rest[1] : ""; break;
-            case "gameover": // the run is lost: the arena loads and the run's progress is reset
-                run.SetLevel(run.levelArena[0]);
-                run.ResetProgress();
+            case "gameover": // the run is lost: the arena loads, and when it is lost too the run ends
+                if (!SemiFunc.RunIsArena()) ChangeLevel(run.levelArena[0], failed: true);
+                ChangeLevel(run.levelMainMenu, failed: true);
                 break;
             case "lang": SemiFunc.Language = rest[0]; break;
             case "key": Input.Press(Enum.Parse<KeyCode>(rest[0], true)); break;
@@ -168,6 +173,13 @@ internal static class Program
         PlayerLoop.RunFrame(FrameSeconds);
     }
 
+    /// <summary>The master client changes the level; a guest follows it.</summary>
+    private static void ChangeLevel(Level level, bool completed = false, bool failed = false)
+    {
+        if (SemiFunc.IsMasterClientOrSingleplayer()) run.ChangeLevel(completed, failed, level);
+        else run.UpdateLevel(level.name, run.levelsCompleted + (completed ? 1 : 0), failed && SemiFunc.RunIsArena());
+    }
+
     private static PlayerAvatar Avatar(string name)
         => Avatars.TryGetValue(name, out PlayerAvatar avatar) ? avatar : throw new ArgumentException("no player " + name);
 
@@ -180,6 +192,10 @@ internal static class Program
             view.ViewID = player.ActorNumber * 1000 + 1;
             view.Owner = player;
             PlayerAvatar avatar = gameObject.AddComponent<PlayerAvatar>();
+            avatar.playerHealth = gameObject.AddComponent<PlayerHealth>();
+            avatar.playerHealth.playerAvatar = avatar;
+            avatar.physGrabber = gameObject.AddComponent<PhysGrabber>();
+            avatar.physGrabber.playerAvatar = avatar;
             avatar.isLocal = player == PhotonNetwork.LocalPlayer;
             avatar.steamID = "steam-" + player.NickName.ToLowerInvariant();
             avatar.playerName = player.NickName;
