@@ -196,7 +196,7 @@ namespace Photon.Pun
             bool flag => "b:" + (flag ? "true" : "false"),
             byte number => "y:" + number.ToString(CultureInfo.InvariantCulture),
             string text => "s:" + JsonSerializer.Serialize(text, Json),
-            Array array => ArrayTag(array.GetType().GetElementType()) + "[]:[" + string.Join(",", array.Cast<object>().Select(item => Format(item).Substring(array is object[] ? 0 : 2))) + "]",
+            Array array => ArrayTag(array.GetType().GetElementType()) + "[]:[" + string.Join(",", array.Cast<object>().Select(item => Format(item).Substring(array.GetType() == typeof(object[]) ? 0 : 2))) + "]",
             _ => throw new NotSupportedException("Photon cannot send " + value.GetType())
         };
 
