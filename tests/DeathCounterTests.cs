@@ -105,7 +105,7 @@ namespace Tests
         [Fact]
         public void GameOverClearsTheTallyTheFileAndTheGuests()
         {
-            var run = new HostRun("host Alice Bob\nsave s\nlevel Old Manor\nwait 1.1\nkill Alice\ngameover\nlobby\nwait 1\nshow\n");
+            var run = new HostRun("host Alice Bob\nsave s\nlevel Old Manor\nwait 1.1\nkill Alice\ngameover\ngameover\nlobby\nwait 1\nshow\n");
 
             Assert.Contains("GAME OVER: current save's death tally reset", run.Output);
             Assert.Equal("recv 77 1 Others o[]:[s[]:[],i[]:[],s[]:[]]", run.Events.Last());

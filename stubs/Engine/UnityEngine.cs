@@ -80,6 +80,8 @@ namespace UnityEngine
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => activeSelf = value;
 
+        public static GameObject Find(string name) => All.FirstOrDefault(o => o.name == name && o.activeInHierarchy);
+
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)

@@ -62,13 +62,13 @@ public class PhysGrabber : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
 
-    /// <summary>Seeing a valuable for the first time scores a scouting point.</summary>
+    /// <summary>Seeing a valuable for the first time scores scouting points.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DiscoverLogic(ValuableObject _valuableObject)
     {
         if (_valuableObject.discovered) return;
         _valuableObject.discovered = true;
-        ProgressionManager.instance.roundPointsScouting += 1f;
+        ProgressionManager.instance.roundPointsScouting += 100f;
     }
 }
 

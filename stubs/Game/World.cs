@@ -73,13 +73,13 @@ public class RoomVolumeCheck : MonoBehaviour
     public PlayerAvatar player;
     public bool explored;
 
-    /// <summary>The player stands in this room; the first visit scores a scouting point.</summary>
+    /// <summary>The player stands in this room; the first visit scores scouting points.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckSet()
     {
         if (explored) return;
         explored = true;
-        ProgressionManager.instance.roundPointsScouting += 1f;
+        ProgressionManager.instance.roundPointsScouting += 50f;
     }
 }
 

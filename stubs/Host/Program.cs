@@ -1,7 +1,7 @@
 // Stand-in for the host game and its plug-in loader. Like the loader it loads every plug-in assembly
 // from plugins/, creates each plug-in, fills the list of loaded plug-ins and raises the first scene;
 // then it ticks frames and plays the stand-in game from commands (a file named on the command line, or
-// standard input). Usage: Host [--data DIR] [COMMAND-FILE]
+// standard input). Usage: Host [--data DIR] [--plugins DIR] [COMMAND-FILE]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -17,7 +17,7 @@ using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.UI;
 
-internal static class Program
+internal static partial class Program
 {
     private const float FrameSeconds = 1f / 60f;
     private static readonly Dictionary<string, PlayerAvatar> Avatars = new Dictionary<string, PlayerAvatar>(StringComparer.OrdinalIgnoreCase);
@@ -25,17 +25,18 @@ internal static class Program
 
     private static int Main(string[] args)
     {
-        string dataDirectory = "host-data", commandFile = null;
+        string dataDirectory = "host-data", commandFile = null, pluginFolder = Path.Combine(AppContext.BaseDirectory, "plugins");
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--data") dataDirectory = args[++i];
+            else if (args[i] == "--plugins") pluginFolder = args[++i];
             else commandFile = args[i];
         }
         Application.persistentDataPath = Path.GetFullPath(dataDirectory);
         Paths.ConfigPath = Path.Combine(Application.persistentDataPath, "BepInEx", "config");
 
         CreateGame();
-        LoadPlugins(Path.Combine(AppContext.BaseDirectory, "plugins"));
+        LoadPlugins(pluginFolder);
         run.SetLevel(run.levelMainMenu);
         PlayerLoop.RunFrame(FrameSeconds);
 
@@ -148,9 +149,8 @@ internal static class Program
             }
             case "revive": Avatar(rest[0]).ReviveAvatar(); break;
             case "steamid": Avatar(rest[0]).steamID = rest.Length > 1 ? rest[1] : ""; break;
-            case "gameover": // the run is lost: the arena loads, and when it is lost too the run ends
-                if (!SemiFunc.RunIsArena()) ChangeLevel(run.levelArena[0], failed: true);
-                ChangeLevel(run.levelMainMenu, failed: true);
+            case "gameover": // a lost level goes to the arena; a lost arena ends the run
+                ChangeLevel(SemiFunc.RunIsArena() ? run.levelMainMenu : run.levelArena[0], failed: true);
                 break;
             case "lang": SemiFunc.Language = rest[0]; break;
             case "key": Input.Press(Enum.Parse<KeyCode>(rest[0], true)); break;
@@ -168,7 +168,9 @@ internal static class Program
                     PlayerLoop.RunFrame(FrameSeconds);
                 return;
             case "show": Show(); return;
-            default: throw new ArgumentException("unknown command " + words[0]);
+            default:
+                if (!RunLevelCommand(words[0].ToLowerInvariant(), rest)) throw new ArgumentException("unknown command " + words[0]);
+                break;
         }
         PlayerLoop.RunFrame(FrameSeconds);
     }
@@ -203,6 +205,7 @@ internal static class Program
             if (avatar.isLocal) PlayerAvatar.instance = avatar;
             GameDirector.instance.PlayerList.Add(avatar);
             Avatars[player.NickName] = avatar;
+            CreateDeathHead(avatar);
         }
     }
 
@@ -224,7 +227,11 @@ internal static class Program
         {
             string indent = new string(' ', depth * 2);
             if (child.GetComponent<Image>() is Image image && image.enabled && depth == 1)
-                Console.WriteLine($"{indent}{child.name} (#{ColorUtility.ToHtmlStringRGB(image.color)}, opacity {image.color.a.ToString("0.00", CultureInfo.InvariantCulture)})");
+            {
+                RectTransform rect = image.rectTransform;
+                Console.WriteLine($"{indent}{child.name} (#{ColorUtility.ToHtmlStringRGB(image.color)}, opacity {image.color.a.ToString("0.00", CultureInfo.InvariantCulture)}, " +
+                    $"{(rect.anchorMin.x == 0 ? "left" : "right")} {rect.anchoredPosition.x.ToString(CultureInfo.InvariantCulture)},{rect.anchoredPosition.y.ToString(CultureInfo.InvariantCulture)})");
+            }
             if (child.GetComponent<Text>() is Text text && text.enabled && !string.IsNullOrEmpty(text.text))
             {
                 string style = $"#{ColorUtility.ToHtmlStringRGB(text.color)}, size {text.fontSize}";
