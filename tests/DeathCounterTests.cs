@@ -130,13 +130,13 @@ namespace Tests
         [Fact]
         public void OverlayFollowsConfigTruckToggleAndPages()
         {
-            string data = DataWith((Config, "[Display]\nTextColorHex = 00FF00\nTitleColorHex = #0000FF\nFontSize = 16\nTitleFontSize = 30\nBackgroundOpacity = 0.6\nShowTotal = false\nSelfColorHex = FF00FF\n"));
+            string data = DataWith((Config, "[Display]\nTextColorHex = 00FF00\nTitleColorHex = #0000FF\nFontSize = 16\nTitleFontSize = 30\nBackgroundOpacity = 0.6\nCorner = BottomLeft\nShowTotal = false\nSelfColorHex = FF00FF\n"));
             string players = string.Join(" ", Enumerable.Range(1, 22).Select(i => "P" + i.ToString("00")));
             var run = new HostRun("host " + players + "\nlevel Old Manor\nwait 1\nshow\nlobby\nwait 1\nshow\nwait 8\nshow\nkey F8\nwait 1\nshow\nkey F8\nwait 1\nshow\n", data);
 
             string[] screens = run.Output.Split("== screen ==").Skip(1).Select(s => s.Split("== end ==")[0].Trim()).ToArray();
             Assert.Equal("", screens[0]);
-            Assert.Contains("Scoreboard panel (#06080A, opacity 0.60)", screens[1]);
+            Assert.Contains("Scoreboard panel (#06080A, opacity 0.60, left 20,-", screens[1]);
             Assert.Contains("Title (#0000FF, size 30): PLAYER DEATHS", screens[1]);
             Assert.Contains("Player count (#BFC7D4, size 9): 22 PLAYERS  |  F8 HIDE", screens[1]);
             Assert.Contains("Player names 0 (#00FF00, size 16): ★ P01  [#FF00FF]", screens[1]);
