@@ -10,15 +10,18 @@ namespace Tests
     {
         internal static readonly string Root = FindRoot();
 
-        internal HostRun(string commands, string dataDirectory = null)
+        internal static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+
+        internal HostRun(string commands, string dataDirectory = null, string plugins = null)
         {
             DataDirectory = dataDirectory ?? Directory.CreateTempSubdirectory("host-").FullName;
             string script = Path.Combine(DataDirectory, "commands-" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(script, commands);
-            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            string host = Path.Combine(Root, "stubs", "Host", "bin", configuration, "net10.0", "Host.dll");
+            string host = Path.Combine(Root, "stubs", "Host", "bin", Configuration, "net10.0", "Host.dll");
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string argument in new[] { host, "--data", DataDirectory, script }) start.ArgumentList.Add(argument);
+            foreach (string argument in new[] { host, "--data", DataDirectory }) start.ArgumentList.Add(argument);
+            if (plugins != null) { start.ArgumentList.Add("--plugins"); start.ArgumentList.Add(plugins); }
+            start.ArgumentList.Add(script);
             using Process process = Process.Start(start);
             string error = process.StandardError.ReadToEndAsync().Result;
             Output = process.StandardOutput.ReadToEnd() + error;
