@@ -124,6 +124,12 @@ internal static partial class Program
                 PhotonNetwork.JoinRoom("room", rest.Skip(1).ToList(), Array.IndexOf(rest.Skip(1).ToArray(), rest[0]) + 1);
                 CreateAvatars();
                 break;
+            case "join": // join NAME: a player joins the room late
+                PhotonNetwork.AddPlayer(PhotonNetwork.CurrentRoom.Players.Keys.Max() + 1, rest[0]);
+                CreateAvatars();
+                break;
+            case "quit": PhotonNetwork.RemovePlayer(Avatar(rest[0]).photonView.Owner); break; // quit NAME: a player leaves the room
+            case "master": PhotonNetwork.SetMasterClient(Avatar(rest[0]).photonView.Owner); break; // master NAME: the master client changes
             case "save": // save NAME: the host loads this save file
                 StatsManager.instance.saveFileCurrent = rest.Length > 0 ? rest[0] : "";
                 break;
