@@ -55,12 +55,12 @@ namespace Tests
 
             var run = new HostRun("offline Alice\nsave old\nlobby\nwait 1.1\nshow\nsave new\nwait 1\nshow\n", data);
 
-            string[] screens = run.Output.Split("== screen ==");
-            Assert.Contains("Player names 0 (#FFFFFF, size 20): steam-zed", screens[1]);
-            Assert.Contains("Player names 0 (#FFFFFF, size 20): Bob", screens[1]);
-            Assert.Contains("TOTAL  6", screens[1]);
-            Assert.Contains("TOTAL  1", screens[2]);
-            Assert.DoesNotContain("Bob", screens[2]);
+            string[] screens = run.Screens;
+            Assert.Contains("Player names 0 (#FFFFFF, size 20): steam-zed", screens[0]);
+            Assert.Contains("Player names 0 (#FFFFFF, size 20): Bob", screens[0]);
+            Assert.Contains("TOTAL  6", screens[0]);
+            Assert.Contains("TOTAL  1", screens[1]);
+            Assert.DoesNotContain("Bob", screens[1]);
         }
 
         [Fact]
@@ -114,14 +114,14 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("DeathsAscending", "Alice Bob Carol")]
-        [InlineData("DeathsDescending", "Carol Bob Alice")]
+        [InlineData("DeathsAscending", "Alice Carol Bob")]
+        [InlineData("DeathsDescending", "Bob Carol Alice")]
         [InlineData("NameAscending", "Alice Bob Carol")]
         [InlineData("NameDescending", "Carol Bob Alice")]
         public void SortModesOrderTheRows(string mode, string order)
         {
             string data = DataWith((Config, "[Display]\nSortMode = " + mode + "\nHighlightSelf = false\n"),
-                ("LorratoDeathCounter/s.tsv", "b\t2\tBob\nc\t3\tCarol\n"));
+                ("LorratoDeathCounter/s.tsv", "b\t3\tBob\nc\t2\tCarol\n"));
             var run = new HostRun("offline Alice\nsave s\nlobby\nwait 1.1\nshow\n", data);
 
             Assert.Equal(order.Split(' '), Names(run));
@@ -134,7 +134,7 @@ namespace Tests
             string players = string.Join(" ", Enumerable.Range(1, 22).Select(i => "P" + i.ToString("00")));
             var run = new HostRun("host " + players + "\nlevel Old Manor\nwait 1\nshow\nlobby\nwait 1\nshow\nwait 8\nshow\nkey F8\nwait 1\nshow\nkey F8\nwait 1\nshow\n", data);
 
-            string[] screens = run.Output.Split("== screen ==").Skip(1).Select(s => s.Split("== end ==")[0].Trim()).ToArray();
+            string[] screens = run.Screens;
             Assert.Equal("", screens[0]);
             Assert.Contains("Scoreboard panel (#06080A, opacity 0.60, left 20,-", screens[1]);
             Assert.Contains("Title (#0000FF, size 30): PLAYER DEATHS", screens[1]);

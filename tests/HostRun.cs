@@ -42,6 +42,9 @@ namespace Tests
             }
         }
 
+        /// <summary>What each `show` printed, in order.</summary>
+        internal string[] Screens => Output.Split("== screen ==").Skip(1).Select(s => s.Split("== end ==")[0].Trim()).ToArray();
+
         /// <summary>The `recv` commands for the events this run sent.</summary>
         internal string[] Events => Output.Split('\n').Where(l => l.StartsWith("[Photon] RaiseEvent: ")).Select(l => l.Substring("[Photon] RaiseEvent: ".Length).TrimEnd('\r')).ToArray();
 

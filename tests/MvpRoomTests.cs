@@ -90,7 +90,7 @@ namespace Tests
             string award = "recv 80 1 Others o[]:[s:\"lorrato.repo.mvp/13\",s:\"Manor\",s:\"MVP  5 PTS  Alice\",s:\"\",s:\"\",s:\"\",b:false,i:1,s:\"0:Level - Manor\",o[]:[o[]:[i:1,s:\"Alice\",f:5,s:\"\",s:\"\"]]]";
             var awarded = new HostRun(guest + "complete\n" + award.Replace("recv 80 1 ", "recv 80 3 ") + "\n" + award.Replace("0:Level", "1:Level") + "\n" +
                                       award.Replace("i:1,s:\"Alice\",f:5", "i:2,s:\"Alice\",f:5") + "\nlobby\nwait 1\nkey F10\nwait 1\nshow\n" + award + "\nwait 1\nkey F10\nwait 1\nshow\n");
-            string[] screens = awarded.Output.Split("== screen ==").Skip(1).Select(screen => screen.Split("== end ==")[0]).ToArray();
+            string[] screens = awarded.Screens;
             Assert.DoesNotContain("MVP  5 PTS  Alice", screens[0]);
             Assert.Contains("Last level award lines (#FFFFFF, size 14): MVP  5 PTS  Alice  [#FFD64C]", screens[1]);
             Assert.Contains("Total points (#FFDB87, size 17): 5 PTS", screens[1]);

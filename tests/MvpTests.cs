@@ -14,9 +14,6 @@ namespace Tests
         internal static string Score(HostRun run, string name)
             => run.Output.Split('\n').Single(line => line.Contains("[MVP] Score actor=") && line.Contains("name=" + name + ":"));
 
-        private static string[] Screens(HostRun run)
-            => run.Output.Split("== screen ==").Skip(1).Select(s => s.Split("== end ==")[0].Trim()).ToArray();
-
         private static string MvpOnlyPlugins()
         {
             string folder = Directory.CreateTempSubdirectory("plugins-").FullName;
@@ -203,7 +200,7 @@ complete
             string plugins = MvpOnlyPlugins();
             var run = new HostRun("offline Alice\nlevel Manor\nwait 0.5\nroom Hall Alice\ncomplete\nwait 1\nshow\nkey F8\nwait 0.6\nshow\nkey F10\nwait 0.6\nshow\n" +
                                   "lobby\nwait 1\nshow\nkey F8\nwait 0.6\nshow\nkey F8\nwait 0.6\nshow\n", plugins: plugins);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
 
             Assert.Equal("", screens[0]);
             Assert.Contains("MVP panel (#060E0F, opacity 0.96, right -22,-90)", screens[1]);
@@ -217,7 +214,7 @@ complete
             Directory.CreateDirectory(Path.Combine(data, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(data, "BepInEx", "config", "lorrato.repo.mvp.cfg"), "[Display]\nShowInShop = false\n");
             var hidden = new HostRun("offline Alice\nlevel Manor\nwait 0.5\ncomplete\nwait 1\nkey F10\nwait 0.6\nshow\nkey F8\nwait 0.6\nshow\n", data, plugins);
-            Assert.All(Screens(hidden), screen => Assert.Equal("", screen));
+            Assert.All(hidden.Screens, screen => Assert.Equal("", screen));
         }
 
         [Fact]
@@ -225,7 +222,7 @@ complete
         {
             var run = new HostRun("host Alice Bob Carol\nlevel Manor\nwait 0.5\nroom Hall Alice\nroom Attic Alice\ncomplete\n"
                                   + Report(2, rooms: 50, valuables: 400) + "\n" + Report(3, rooms: 50) + "\nwait 0.5\nlobby\nwait 1\nshow\nkey F10\nwait 0.6\nshow\n");
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
 
             Assert.DoesNotContain("REPO MVP Results Canvas", screens[0]);
             Assert.Contains("Last level award lines (#FFFFFF, size 14): LAST LEVEL / Manor  [#C7CCD6]", screens[0]);
@@ -243,7 +240,7 @@ complete
         public void BoardShowsAGameOverForFifteenSeconds()
         {
             var run = new HostRun("offline Alice\nlevel Manor\nwait 0.5\ngameover\nwait 1\nroom Pit Alice\ngameover\nwait 1\nshow\nwait 15\nshow\n");
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
 
             Assert.Contains("Level (#B8D6D4, size 14): LAST LEVEL  /  Arena", screens[0]);
             Assert.Equal("", screens[1]);
@@ -255,7 +252,7 @@ complete
             string players = "Alice Bob Carol Dave Erin Frank Gina";
             string reports = string.Join("\n", Enumerable.Range(2, 6).Select(actor => Report(actor, rooms: 50 * actor)));
             var run = new HostRun("host " + players + "\nlevel Manor\nwait 0.5\ncomplete\n" + reports + "\nwait 0.5\nlobby\nkey F10\nwait 1\nshow\nkey PageDown\nwait 0.6\nshow\nkey PageDown\nwait 0.6\nshow\nkey PageUp\nwait 0.6\nshow\n", plugins: MvpOnlyPlugins());
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             string Rows(string screen) => string.Join(",", Regex.Matches(screen, @"Player name \(#FFFFFF, size 16\): #\d  (\w+)").Select(m => m.Groups[1].Value));
 
             Assert.Equal("Gina,Frank,Erin,Dave,Carol", Rows(screens[0]));
