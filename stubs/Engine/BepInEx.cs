@@ -89,12 +89,6 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class ConfigDescription
-    {
-        public ConfigDescription(string description) { Description = description; }
-        public string Description { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
         internal string Section, Key, Description;

@@ -27,7 +27,6 @@ namespace ExitGames.Client.Photon
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
     }
 }
 
@@ -38,16 +37,12 @@ namespace Photon.Realtime
         public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
         public int ActorNumber { get; }
         public string NickName { get; }
-        public bool IsLocal => this == Photon.Pun.PhotonNetwork.LocalPlayer;
-        public bool IsMasterClient => this == Photon.Pun.PhotonNetwork.MasterClient;
-        public override string ToString() => "#" + ActorNumber + " '" + NickName + "'";
     }
 
     public sealed class Room
     {
         public string Name { get; internal set; } = "";
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
-        public int PlayerCount => Players.Count;
     }
 
     public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum KeyCode { None = 0, Return = 13, Escape = 27, Space = 32, PageUp = 280, PageDown = 281, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, LeftShift = 304, LeftControl = 306, LeftAlt = 308 }
+    public enum KeyCode { None = 0, PageUp = 280, PageDown = 281, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
 
     public class Object
     {
@@ -21,7 +21,6 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
-        public override string ToString() => name;
 
         // Like Unity, a destroyed object compares equal to null and tests false.
         public static implicit operator bool(Object value) => value is not null && !value.destroyed;
@@ -95,7 +94,6 @@ namespace UnityEngine
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public Component GetComponent(string typeName) => components.FirstOrDefault(c => c.GetType().Name == typeName);
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-        internal IEnumerable<Component> Components => components;
     }
 
     public class Component : Object
@@ -119,7 +117,6 @@ namespace UnityEngine
     {
         internal bool started;
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 
         // Unity calls its messages (Awake, Start, Update, ...) by name, whatever their access.
         internal void SendMessage(string message)
@@ -192,7 +189,6 @@ namespace UnityEngine
     {
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float time => unscaledTime;
         public static float realtimeSinceStartup => unscaledTime;
         internal static void Advance(float seconds) { deltaTime = seconds; unscaledTime += seconds; }
     }
@@ -222,12 +218,10 @@ namespace UnityEngine
     {
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-        public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
-        public static float Abs(float value) => Math.Abs(value);
         public static int FloorToInt(float value) => (int)Math.Floor(value);
         public static int CeilToInt(float value) => (int)Math.Ceiling(value);
         public static int RoundToInt(float value) => (int)Math.Round(value, MidpointRounding.ToEven);
@@ -270,8 +264,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1);
         public static Color red => new Color(1, 0, 0);
-        public static Color black => new Color(0, 0, 0);
-        public static Color clear => new Color(0, 0, 0, 0);
     }
 
     public static class ColorUtility
@@ -310,7 +302,6 @@ namespace UnityEngine
         public int width { get; }
         public int height { get; }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 

@@ -98,7 +98,6 @@ public static class SemiFunc
 
     public static string LocaleGetCode() => Language;
     public static bool RunIsShop() => RunManager.instance.levelCurrent != null && RunManager.instance.levelCurrent == RunManager.instance.levelShop;
-    public static bool RunIsLobby() => RunManager.instance.levelCurrent != null && RunManager.instance.levelCurrent == RunManager.instance.levelLobby;
     public static bool RunIsArena() => RunManager.instance.levelArena.Contains(RunManager.instance.levelCurrent);
     public static bool RunIsLevel() => RunManager.instance.levels.Contains(RunManager.instance.levelCurrent);
     public static bool IsMasterClientOrSingleplayer() => !PhotonNetwork.InRoom || PhotonNetwork.OfflineMode || PhotonNetwork.IsMasterClient;
