@@ -14,17 +14,6 @@ namespace Tests
         private static string[] Column(HostRun run, string label)
             => run.Screen.Where(l => l.StartsWith(label)).Select(l => l.Substring(l.IndexOf("): ") + 3)).ToArray();
 
-        private static string DataWith(params (string Path, string Text)[] files)
-        {
-            string directory = Directory.CreateTempSubdirectory("host-").FullName;
-            foreach (var (path, text) in files)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(directory, path)));
-                File.WriteAllText(Path.Combine(directory, path), text);
-            }
-            return directory;
-        }
-
         [Fact]
         public void ReadmeExampleShowsTheLocalDeathInTheTruck()
         {
@@ -50,7 +39,7 @@ namespace Tests
         [Fact]
         public void EachSaveKeepsItsOwnTallyAndBadRowsAreSkipped()
         {
-            string data = DataWith(("LorratoDeathCounter/old.tsv", "steam-bob\t4\tBob\n\nbroken\nsteam-x\tmany\tX\nsteam-y\t-1\tY\n\t3\tNobody\nsteam-zed\t2\n"));
+            string data = HostRun.DataWith(("LorratoDeathCounter/old.tsv", "steam-bob\t4\tBob\n\nbroken\nsteam-x\tmany\tX\nsteam-y\t-1\tY\n\t3\tNobody\nsteam-zed\t2\n"));
             new HostRun("offline Alice\nsave new\nlevel Old Manor\nkill Alice\n", data);
 
             var run = new HostRun("offline Alice\nsave old\nlobby\nwait 1.1\nshow\nsave new\nwait 1\nshow\n", data);
@@ -120,7 +109,7 @@ namespace Tests
         [InlineData("NameDescending", "Carol Bob Alice")]
         public void SortModesOrderTheRows(string mode, string order)
         {
-            string data = DataWith((Config, "[Display]\nSortMode = " + mode + "\nHighlightSelf = false\n"),
+            string data = HostRun.DataWith((Config, "[Display]\nSortMode = " + mode + "\nHighlightSelf = false\n"),
                 ("LorratoDeathCounter/s.tsv", "b\t3\tBob\nc\t2\tCarol\n"));
             var run = new HostRun("offline Alice\nsave s\nlobby\nwait 1.1\nshow\n", data);
 
@@ -130,7 +119,7 @@ namespace Tests
         [Fact]
         public void OverlayFollowsConfigTruckToggleAndPages()
         {
-            string data = DataWith((Config, "[Display]\nTextColorHex = 00FF00\nTitleColorHex = #0000FF\nFontSize = 16\nTitleFontSize = 30\nBackgroundOpacity = 0.6\nCorner = BottomLeft\nShowTotal = false\nSelfColorHex = FF00FF\n"));
+            string data = HostRun.DataWith((Config, "[Display]\nTextColorHex = 00FF00\nTitleColorHex = #0000FF\nFontSize = 16\nTitleFontSize = 30\nBackgroundOpacity = 0.6\nCorner = BottomLeft\nShowTotal = false\nSelfColorHex = FF00FF\n"));
             string players = string.Join(" ", Enumerable.Range(1, 22).Select(i => "P" + i.ToString("00")));
             var run = new HostRun("host " + players + "\nlevel Old Manor\nwait 1\nshow\nlobby\nwait 1\nshow\nwait 8\nshow\nkey F8\nwait 1\nshow\nkey F8\nwait 1\nshow\n", data);
 

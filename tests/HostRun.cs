@@ -29,6 +29,18 @@ namespace Tests
         }
 
         internal string DataDirectory { get; }
+
+        /// <summary>A new data folder holding these files (config files, saves) before the run.</summary>
+        internal static string DataWith(params (string Path, string Text)[] files)
+        {
+            string directory = Directory.CreateTempSubdirectory("host-").FullName;
+            foreach (var (path, text) in files)
+            {
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(directory, path)));
+                File.WriteAllText(System.IO.Path.Combine(directory, path), text);
+            }
+            return directory;
+        }
         internal string Output { get; }
 
         /// <summary>The lines the last `show` printed.</summary>

@@ -210,9 +210,7 @@ complete
             Assert.Equal("", screens[4]);
             Assert.Contains("Total points (#FFDB87, size 17): 1.6 PTS", screens[5]);
 
-            string data = Directory.CreateTempSubdirectory("host-").FullName;
-            Directory.CreateDirectory(Path.Combine(data, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(data, "BepInEx", "config", "lorrato.repo.mvp.cfg"), "[Display]\nShowInShop = false\n");
+            string data = HostRun.DataWith(("BepInEx/config/lorrato.repo.mvp.cfg", "[Display]\nShowInShop = false\n"));
             var hidden = new HostRun("offline Alice\nlevel Manor\nwait 0.5\ncomplete\nwait 1\nkey F10\nwait 0.6\nshow\nkey F8\nwait 0.6\nshow\n", data, plugins);
             Assert.All(hidden.Screens, screen => Assert.Equal("", screen));
         }
