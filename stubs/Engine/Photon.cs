@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using ExitGames.Client.Photon;
@@ -72,9 +71,8 @@ namespace Photon.Pun
 {
     public struct PhotonMessageInfo
     {
-        public PhotonMessageInfo(Player sender, int timestamp, PhotonView view) { Sender = sender; photonView = view; }
+        public PhotonMessageInfo(Player sender, int timestamp, PhotonView view) { Sender = sender; }
         public Player Sender { get; }
-        public PhotonView photonView { get; }
     }
 
     public sealed class PhotonView : MonoBehaviour

@@ -115,20 +115,22 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
+        private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
         internal bool started;
         public bool enabled { get; set; } = true;
 
-        // Unity calls its messages (Awake, Start, Update, ...) by name, whatever their access.
+        // Unity calls its messages (Awake, Start, Update, ...) by name, whatever their access; each is looked up once per type.
         internal void SendMessage(string message)
         {
-            for (Type type = GetType(); type != null && type != typeof(Behaviour); type = type.BaseType)
+            if (!Messages.TryGetValue((GetType(), message), out MethodInfo method))
             {
-                MethodInfo method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (method == null) continue;
-                try { method.Invoke(this, null); }
-                catch (TargetInvocationException exception) { Console.WriteLine("[Error  :Unity] " + exception.InnerException); }
-                return;
+                for (Type type = GetType(); method == null && type != null && type != typeof(Behaviour); type = type.BaseType)
+                    method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                Messages[(GetType(), message)] = method;
             }
+            if (method == null) return;
+            try { method.Invoke(this, null); }
+            catch (TargetInvocationException exception) { Console.WriteLine("[Error  :Unity] " + exception.InnerException); }
         }
     }
 

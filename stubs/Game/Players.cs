@@ -28,9 +28,11 @@ public class PlayerAvatar : MonoBehaviour
         deadSet = true;
     }
 
+    /// <summary>The player is alive again, with a quarter of its health.</summary>
     public void ReviveAvatar()
     {
         deadSet = false;
+        playerHealth.health = playerHealth.maxHealth / 4;
     }
 }
 
@@ -94,8 +96,7 @@ public class PlayerDeathHead : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Revive()
     {
-        playerAvatar.deadSet = false;
-        playerAvatar.playerHealth.health = playerAvatar.playerHealth.maxHealth / 4;
+        playerAvatar.ReviveAvatar();
         triggered = inExtractionPoint = false;
         ResetExtractionTracking();
     }
