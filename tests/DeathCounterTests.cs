@@ -28,8 +28,9 @@ namespace Tests
         [Fact]
         public void LocalDeathsSkipTheShopAndRepeatsWithinTwoSeconds()
         {
-            var run = new HostRun("offline Alice\nsave s\nshop\nkill Alice\nrevive Alice\nlevel Old Manor\nkill Alice\nrevive Alice\nwait 1.5\nkill Alice\n" +
-                                  "revive Alice\nwait 0.6\nkill Alice\nrevive Alice\nsteamid Alice\nwait 2.1\nkill Alice\nlobby\nwait 1\nshow\n");
+            // The save is loaded (and its duplicate window cleared) before the first death; the shop death is 2 s before the next.
+            var run = new HostRun("offline Alice\nsave s\nwait 1.1\nshop\nkill Alice\nwait 2.1\nlevel Old Manor\nkill Alice\nrevive Alice\nwait 1\nkill Alice\n" +
+                                  "revive Alice\nwait 1.1\nkill Alice\nrevive Alice\nsteamid Alice\nkill Alice\nlobby\nwait 1\nshow\n");
 
             Assert.Equal(new[] { "★ Alice  [#FFD700]", "Alice" }, Names(run));
             Assert.Equal(new[] { "1  [#FFD700]", "2" }, Counts(run));
@@ -84,9 +85,10 @@ namespace Tests
         public void GuestsIgnoreMalformedSnapshots()
         {
             var guest = new HostRun("guest Bob Alice Bob\nlobby\nrecv 77 1 Others o[]:[s[]:[\"steam-alice\"],i[]:[3],s[]:[\"Alice\"]]\n" +
-                                    "recv 77 1 Others o[]:[s[]:[\"steam-alice\"],i[]:[5]]\nrecv 77 1 Others o[]:[i[]:[1],i[]:[5],s[]:[\"A\"]]\nrecv 77 1 Others i:4\n" +
+                                    "recv 77 1 Others o[]:[s[]:[\"steam-alice\"],i[]:[5]]\nrecv 77 1 Others o[]:[i[]:[1],i[]:[5],s[]:[\"A\"]]\nrecv 77 1 Others i:4\nwait 1.1\nshow\n" +
                                     "recv 77 1 Others o[]:[s[]:[\"steam-alice\",\"steam-bob\",\" \"],i[]:[4,-1,2],s[]:[]]\nwait 1.1\nshow\n");
 
+            Assert.Contains("TOTAL  3", guest.Screens[0]);
             Assert.Equal(new[] { "★ Bob  [#FFD700]", "Alice" }, Names(guest));
             Assert.Equal("TOTAL  4", guest.Screen.Single(l => l.StartsWith("Total text")).Split("): ")[1]);
         }
@@ -94,8 +96,9 @@ namespace Tests
         [Fact]
         public void GameOverClearsTheTallyTheFileAndTheGuests()
         {
-            var run = new HostRun("host Alice Bob\nsave s\nlevel Old Manor\nwait 1.1\nkill Alice\ngameover\ngameover\nlobby\nwait 1\nshow\n");
+            var run = new HostRun("host Alice Bob\nsave s\nlevel Old Manor\nwait 1.1\nkill Alice\nlobby\nreset\nwait 1\nshow\nlevel Old Manor\ngameover\ngameover\nlobby\nwait 1\nshow\n");
 
+            Assert.Contains("TOTAL  1", run.Screens[0]);
             Assert.Contains("GAME OVER: current save's death tally reset", run.Output);
             Assert.Equal("recv 77 1 Others o[]:[s[]:[],i[]:[],s[]:[]]", run.Events.Last());
             Assert.Equal("", File.ReadAllText(Path.Combine(run.DataDirectory, "LorratoDeathCounter", "s.tsv")));

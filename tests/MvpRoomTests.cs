@@ -70,6 +70,7 @@ namespace Tests
                                    "complete\n" + valid.Replace("mvp/13", "mvp/12") + "\n" + valid.Replace("0:Level", "1:Level") + "\n" +
                                    valid.Replace(",i[]:[],f[]:[]]", "]") + "\n" + valid.Replace("recv 79 2 ", "recv 79 3 ") + "\n" + valid + "\n" + valid + "\n" + MvpTests.Report(3) + "\nwait 0.5\n");
 
+            Assert.DoesNotContain("Accepted level report", host.Output.Substring(0, host.Output.IndexOf("> " + valid + "\n")));
             Assert.Equal(new[] { "[Info   :REPO Level MVP] [MVP] Accepted level report from actor 2 (2/3)", "[Info   :REPO Level MVP] [MVP] Accepted level report from actor 3 (3/3)" },
                 host.Output.Split('\n').Where(l => l.Contains("Accepted level report")));
             Assert.Contains("ffDmg=20)", MvpTests.Score(host, "Alice"));

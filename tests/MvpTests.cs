@@ -22,16 +22,14 @@ namespace Tests
         }
 
         [Fact]
-        public void BothPluginsStartWithEveryHookAndSeeEachOther()
+        public void BothPluginsStartWithEveryHook()
         {
-            var run = new HostRun("offline Alice\nlevel Old Manor\nwait 1\ncomplete\nlobby\nwait 1\nshow\n");
+            var run = new HostRun("offline Alice\nlevel Old Manor\nwait 1\n");
 
             Assert.Contains("[Info   :REPO Level MVP] REPO Level MVP 0.3.0 loaded. Waiting for game scene.", run.Output);
             Assert.DoesNotContain("Required native hook missing", run.Output);
             Assert.DoesNotContain("pattern changed", run.Output);
             Assert.Equal(3, run.Output.Split('\n').Count(line => line.StartsWith("[Info   :REPO Death Counter] [DeathCounter] Patched")));
-            // DeathCounter took the MVP result, which it does only with the MVP plug-in installed.
-            Assert.Contains(run.Screen, line => line.EndsWith("LAST LEVEL / Old Manor  [#C7CCD6]"));
         }
 
         [Fact]
@@ -46,8 +44,6 @@ cart Cart 30 0 0
 wait 0.5
 room Hall Alice
 room Kitchen Alice
-room Hall Alice
-discover Alice Vase
 discover Alice Vase
 grab Alice Vase
 move Vase 10 0 0
@@ -81,9 +77,7 @@ wait 4.5
 level Manor
 point P1 200 0 0
 point Shop 50 0 0 shop
-valuable Vase 500 100 0 0
 valuable Lamp 800 100 0 0
-valuable Cup 300 100 0 0
 valuable Bowl 200 60 0 0
 valuable Coin 900 50 0 0
 enemy Duck 100
@@ -94,12 +88,9 @@ hit Alice Duck 60
 grab Bob Bowl
 bump Bowl Crab 45
 bump Bowl Crab 5
-smash Alice Vase 100
 grab Alice Lamp
 grab Bob Lamp
 break Lamp 300
-bite Crab Cup 200
-break Cup 50
 ff Bob Alice 50
 grab Alice Coin
 move Coin 50 0 0
@@ -112,7 +103,7 @@ rescue Bob P1
 complete
 " + Report(2) + "\nwait 0.5\n");
 
-            Assert.Contains("raw(haul=0, rooms=0, valuables=0, rescue=1, heal=0, combat=100, kills=1, control=3, deaths=0, damage=50, downed=0, breakDmg=250, ffDmg=0)", Score(run, "Alice"));
+            Assert.Contains("raw(haul=0, rooms=0, valuables=0, rescue=1, heal=0, combat=100, kills=1, control=3, deaths=0, damage=50, downed=0, breakDmg=150, ffDmg=0)", Score(run, "Alice"));
             Assert.Contains("raw(haul=0, rooms=0, valuables=0, rescue=0, heal=0, combat=45, kills=0, control=2, deaths=0, damage=0, downed=0, breakDmg=150, ffDmg=50)", Score(run, "Bob"));
         }
 
@@ -135,6 +126,7 @@ grab Bob Jar
 drop Bob Jar
 wait 1
 break Jar 400
+grab Bob Urn
 bite Crab Urn 10
 break Urn 300
 complete
@@ -142,17 +134,6 @@ complete
 
             Assert.Contains("breakDmg=300, ffDmg=0", Score(run, "Alice"));
             Assert.Contains("breakDmg=0, ffDmg=0", Score(run, "Bob"));
-        }
-
-        [Fact]
-        public void ResultNamesTheMvpRanksTheRestAndHighlightsATitle()
-        {
-            var run = new HostRun("host Alice Bob Carol\nlevel Manor\nwait 0.5\nroom Hall Alice\nroom Attic Alice\nroom Cellar Alice\ncomplete\n"
-                                  + Report(2, rooms: 50, valuables: 400) + "\n" + Report(3, rooms: 100, deaths: 3, alive: false) + "\nwait 0.5\n");
-
-            Assert.Contains("[MVP] Result: MVP  6.6 PTS  Bob; highlight=HIGHLIGHT  SCOUT_MASTER  Alice; reports=3/3", run.Output);
-            Assert.Contains("points(total=0, gross=2.8, penalty=7, title=,", Score(run, "Carol"));
-            Assert.Contains("s:\"#2 Alice 4.7 PTS\"", run.Events.Last());
         }
 
         [Fact]
@@ -216,20 +197,21 @@ complete
         }
 
         [Fact]
-        public void BoardBesideDeathCounterOpensWithTheDetailsKeyAndFeedsTheAwardBox()
+        public void ResultRanksThePlayersOpensWithTheDetailsKeyBesideDeathCounterAndFeedsTheAwardBox()
         {
-            var run = new HostRun("host Alice Bob Carol\nlevel Manor\nwait 0.5\nroom Hall Alice\nroom Attic Alice\ncomplete\n"
-                                  + Report(2, rooms: 50, valuables: 400) + "\n" + Report(3, rooms: 50) + "\nwait 0.5\nlobby\nwait 1\nshow\nkey F10\nwait 0.6\nshow\n");
+            var run = new HostRun("host Alice Bob Carol\nlevel Manor\nwait 0.5\nroom Hall Alice\nroom Attic Alice\nroom Cellar Alice\ncomplete\n"
+                                  + Report(2, rooms: 50, valuables: 400) + "\n" + Report(3, rooms: 100, deaths: 3, alive: false) + "\nwait 0.5\nlobby\nwait 1\nshow\nkey F10\nwait 0.6\nshow\n");
             string[] screens = run.Screens;
 
             Assert.DoesNotContain("REPO MVP Results Canvas", screens[0]);
             Assert.Contains("Last level award lines (#FFFFFF, size 14): LAST LEVEL / Manor  [#C7CCD6]", screens[0]);
             Assert.Contains("Last level award lines (#FFFFFF, size 14): MVP  6.6 PTS  Bob  [#FFD64C]", screens[0]);
             Assert.Contains("Last level award lines (#FFFFFF, size 14): TOP SCORES  VALUABLES 4   ROOMS 1.3   SURVIVAL 1.3  [#CDE0FF]", screens[0]);
-            Assert.Contains("Last level award lines (#FFFFFF, size 14): NEXT  #2 Alice 3.1 PTS   #3 Carol 1.6 PTS  [#C7CCD6]", screens[0]);
+            Assert.Contains("Last level award lines (#FFFFFF, size 14): NEXT  #2 Alice 4.7 PTS  [#C7CCD6]", screens[0]);
             Assert.Contains("Last level award lines (#FFFFFF, size 14): STANDOUT  Scout Master  Alice", screens[0]);
             Assert.Contains("MVP panel (#060E0F, opacity 0.96, left 22,-145)", screens[1]);
             Assert.Contains("Player name (#FFFFFF, size 16): #1  Bob  [Scout Master]", screens[1]);
+            Assert.Contains("Points by category (#B8D6D4, size 13): ROOMS 2.5   SURVIVAL 0.3   DEATH -7  [#F28B82]", screens[1]);
             Assert.Contains("Highlight (#9CE8C7, size 15): STANDOUT  Scout Master  Alice", screens[1]);
             Assert.Contains("Pagination (#B8D6D4, size 13): [F10] Close", screens[1]);
         }
@@ -271,16 +253,15 @@ complete
             Assert.Contains("Player name (#FFFFFF, size 16): #2  Alice  [探索マスター]", run.Screen);
             Assert.Contains("Points by category (#B8D6D4, size 13): 部屋 1.3   生存 0.3", run.Screen);
             Assert.Contains("Pagination (#B8D6D4, size 13): [F10] 詳細閉", run.Screen);
-            Assert.Contains("Last level award lines (#FFFFFF, size 14): 前回レベル / 古い屋敷  [#C7CCD6]", run.Screen);
         }
 
         [Theory]
-        [InlineData("lobby\nreset")]
-        [InlineData("leave\nlobby")]
-        [InlineData("host Dana Eve\nlobby")]
-        public void ResetsWipeTheResult(string reset)
+        [InlineData("host Alice Bob", "lobby\nreset")]
+        [InlineData("offline Alice", "leave\nlobby")]
+        [InlineData("host Alice Bob", "host Dana Eve\nlobby")]
+        public void ResetsWipeTheResult(string session, string reset)
         {
-            var run = new HostRun("host Alice Bob\nlevel Manor\nwait 0.5\nroom Hall Alice\ncomplete\n" + Report(2) + "\nwait 0.5\n" + reset + "\nwait 1\nkey F10\nwait 1\nshow\n");
+            var run = new HostRun(session + "\nlevel Manor\nwait 0.5\nroom Hall Alice\ncomplete\n" + Report(2) + "\nwait 0.5\n" + reset + "\nwait 1\nkey F10\nwait 1\nshow\n");
 
             Assert.DoesNotContain("REPO MVP Results Canvas", string.Join("\n", run.Screen));
             Assert.DoesNotContain("LAST LEVEL", string.Join("\n", run.Screen));

@@ -24,8 +24,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -40,7 +39,6 @@ namespace Photon.Realtime
 
     public sealed class Room
     {
-        public string Name { get; internal set; } = "";
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
     }
 
@@ -109,16 +107,16 @@ namespace Photon.Pun
         {
             LeaveRoom();
             OfflineMode = true;
-            CurrentRoom = new Room { Name = "offline" };
+            CurrentRoom = new Room();
             LocalPlayer = MasterClient = AddPlayer(1, playerName);
         }
 
         /// <summary>Host: joins a room with these players (actor numbers 1, 2, ...; the first is master).</summary>
-        public static void JoinRoom(string roomName, IList<string> playerNames, int localActor)
+        public static void JoinRoom(IList<string> playerNames, int localActor)
         {
             LeaveRoom();
             OfflineMode = false;
-            CurrentRoom = new Room { Name = roomName };
+            CurrentRoom = new Room();
             for (int i = 0; i < playerNames.Count; i++) AddPlayer(i + 1, playerNames[i]);
             LocalPlayer = CurrentRoom.Players[localActor];
             MasterClient = CurrentRoom.Players[1];

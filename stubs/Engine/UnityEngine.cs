@@ -309,8 +309,7 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
@@ -408,7 +407,6 @@ namespace UnityEngine.SceneManagement
 
     public struct Scene
     {
-        public string name { get; internal set; }
         public int handle { get; internal set; }
         public override int GetHashCode() => handle;
     }
@@ -422,7 +420,7 @@ namespace UnityEngine.SceneManagement
         /// <summary>Called by the host: makes a new scene active and raises sceneLoaded.</summary>
         public static void LoadScene(string sceneName)
         {
-            active = new Scene { name = sceneName, handle = active.handle + 1 };
+            active = new Scene { handle = active.handle + 1 };
             sceneLoaded?.Invoke(active, LoadSceneMode.Single);
         }
     }

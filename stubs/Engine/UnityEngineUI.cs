@@ -10,14 +10,12 @@ namespace UnityEngine.UI
         public void SetAllDirty() { }
     }
 
-    public class MaskableGraphic : Graphic { }
-
-    public sealed class Image : MaskableGraphic
+    public sealed class Image : Graphic
     {
         public Sprite sprite { get; set; }
     }
 
-    public sealed class Text : MaskableGraphic
+    public sealed class Text : Graphic
     {
         public Font font { get; set; }
         public FontStyle fontStyle { get; set; }

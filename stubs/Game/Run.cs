@@ -41,9 +41,10 @@ public class RunManager : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    /// <summary>Makes the level current, generates it and loads its scene.</summary>
+    /// <summary>Makes the level current, respawns the dead players, generates the level and loads its scene.</summary>
     public void SetLevel(Level level)
     {
+        foreach (PlayerAvatar avatar in GameDirector.instance.PlayerList) if (avatar.deadSet) avatar.ReviveAvatar();
         levelPrevious = levelCurrent;
         levelCurrent = level;
         levelIsShop = level == levelShop;

@@ -92,7 +92,7 @@ internal static partial class Program
         {
             foreach (Type type in Assembly.LoadFrom(path).GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
             {
-                var info = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>(), Location = path };
+                var info = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() };
                 Chainloader.PluginInfos[info.Metadata.GUID] = info;
                 plugins.Add((type, info));
             }
@@ -102,7 +102,7 @@ internal static partial class Program
         foreach (var (type, info) in plugins)
         {
             Console.WriteLine($"[Info   :BepInEx] Loading [{info.Metadata.Name} {info.Metadata.Version}]");
-            info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+            manager.AddComponent(type);
         }
     }
 
@@ -114,21 +114,24 @@ internal static partial class Program
         {
             case "offline": // offline NAME: a single-player session
                 PhotonNetwork.StartOffline(rest[0]);
-                CreateAvatars();
+                SyncAvatars();
                 break;
             case "host": // host NAME OTHER...: a room where you are the master client
-                PhotonNetwork.JoinRoom("room", rest, 1);
-                CreateAvatars();
+                PhotonNetwork.JoinRoom(rest, 1);
+                SyncAvatars();
                 break;
             case "guest": // guest NAME PLAYER...: a room of these players (the first is master) that you are in
-                PhotonNetwork.JoinRoom("room", rest.Skip(1).ToList(), Array.IndexOf(rest.Skip(1).ToArray(), rest[0]) + 1);
-                CreateAvatars();
+                PhotonNetwork.JoinRoom(rest.Skip(1).ToList(), Array.IndexOf(rest.Skip(1).ToArray(), rest[0]) + 1);
+                SyncAvatars();
                 break;
             case "join": // join NAME: a player joins the room late
                 PhotonNetwork.AddPlayer(PhotonNetwork.CurrentRoom.Players.Keys.Max() + 1, rest[0]);
-                CreateAvatars();
+                SyncAvatars();
                 break;
-            case "quit": PhotonNetwork.RemovePlayer(Avatar(rest[0]).photonView.Owner); break; // quit NAME: a player leaves the room
+            case "quit": // quit NAME: a player leaves the room, and the game drops the avatar
+                PhotonNetwork.RemovePlayer(Avatar(rest[0]).photonView.Owner);
+                SyncAvatars();
+                break;
             case "master": PhotonNetwork.SetMasterClient(Avatar(rest[0]).photonView.Owner); break; // master NAME: the master client changes
             case "save": // save NAME: the host loads this save file
                 StatsManager.instance.saveFileCurrent = rest.Length > 0 ? rest[0] : "";
@@ -191,8 +194,16 @@ internal static partial class Program
     private static PlayerAvatar Avatar(string name)
         => Avatars.TryGetValue(name, out PlayerAvatar avatar) ? avatar : throw new ArgumentException("no player " + name);
 
-    private static void CreateAvatars()
+    /// <summary>Drops the avatars (and death heads) of players not in the room, then creates one for each new player.</summary>
+    private static void SyncAvatars()
     {
+        foreach (PlayerAvatar gone in Avatars.Values.Where(a => !PhotonNetwork.CurrentRoom.Players.ContainsValue(a.photonView.Owner)).ToList())
+        {
+            GameDirector.instance.PlayerList.Remove(gone);
+            Avatars.Remove(gone.playerName);
+            UnityEngine.Object.Destroy(GameObject.Find("head:" + gone.playerName));
+            UnityEngine.Object.Destroy(gone.gameObject);
+        }
         foreach (Player player in PhotonNetwork.CurrentRoom.Players.Values.Where(p => !Avatars.ContainsKey(p.NickName)))
         {
             var gameObject = new GameObject("Player " + player.NickName);
