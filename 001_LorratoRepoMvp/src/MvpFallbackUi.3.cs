@@ -55,7 +55,8 @@ namespace Lorrato.RepoMvp
                     // A game-over result stays eligible for 15 seconds of unscaled time; any other
                     // result clears the window.
                     gameOverShowUntil = result != null && result.GameOver ? Time.unscaledTime + 15f : 0f;
-                    if (result != null && target == null)
+                    // A canvas built for an earlier game over is redrawn too, even with a companion.
+                    if (result != null && (target == null || canvas != null))
                     {
                         Render(result);
                     }

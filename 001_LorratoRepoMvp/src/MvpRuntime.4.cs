@@ -538,7 +538,11 @@ namespace Lorrato.RepoMvp
         /// </summary>
         public void OnPlayerEnteredRoom(Player newPlayer)
         { if (Plugin.IsHost() && LastDisplay != null) BroadcastAward(new[] { newPlayer.ActorNumber }); }
-        public void OnPlayerLeftRoom(Player otherPlayer) { }
+        /// <summary>
+        /// A player who leaves during the level is no longer expected to report.
+        /// </summary>
+        public void OnPlayerLeftRoom(Player otherPlayer)
+        { if (sessionActive) foreach (int view in participantsByView.Where(p => p.Value.ActorNumber == otherPlayer.ActorNumber).Select(p => p.Key).ToList()) participantsByView.Remove(view); }
         public void OnRoomPropertiesUpdate(ExitGames.Client.Photon.Hashtable propertiesThatChanged) { }
         public void OnPlayerPropertiesUpdate(Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps) { }
         public void OnMasterClientSwitched(Player newMasterClient)

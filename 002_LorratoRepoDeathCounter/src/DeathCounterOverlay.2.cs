@@ -164,6 +164,11 @@ namespace Lorrato.RepoDeathCounter
         private void CreateUi()
         {
             if (canvas != null) return;
+            // A rebuild after the canvas was destroyed drops the destroyed rows and frees the old
+            // texture and sprite.
+            rows.Clear();
+            if (sprite != null) Destroy(sprite);
+            if (pixel != null) Destroy(pixel);
             // Japanese-capable OS fonts come first so localized text renders. Then it falls back
             // to Unity's built-in fonts, whose name differs between engine versions.
             font = Font.CreateDynamicFontFromOSFont(new[] { "Yu Gothic UI", "Meiryo", "MS Gothic", "Arial", "Liberation Sans" }, 20);

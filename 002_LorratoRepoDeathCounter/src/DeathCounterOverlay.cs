@@ -145,6 +145,10 @@ namespace Lorrato.RepoDeathCounter
         private void CreateUi()
         {
             if (canvas != null) return;
+            // A rebuild after the canvas was destroyed drops the destroyed rows and frees the old
+            // texture and sprite.
+            rows.Clear();
+            if(sprite!=null) Destroy(sprite); if(pixel!=null) Destroy(pixel);
             // OS fonts are tried first, then Unity's built-in fonts. Throwing here happens before
             // canvas is assigned, so Update sees null and calls CreateUi again.
             font = Font.CreateDynamicFontFromOSFont(new[]{"Yu Gothic UI","Meiryo","MS Gothic","Arial","Liberation Sans"},20);

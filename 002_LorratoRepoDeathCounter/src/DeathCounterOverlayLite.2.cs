@@ -228,6 +228,15 @@ namespace Lorrato.RepoDeathCounter
             {
                 return;
             }
+            // A rebuild after the canvas was destroyed frees the old texture and sprite first.
+            if (sprite != null)
+            {
+                Destroy(sprite);
+            }
+            if (pixel != null)
+            {
+                Destroy(pixel);
+            }
             font = Font.CreateDynamicFontFromOSFont(
                 new[] { "Yu Gothic UI", "Meiryo", "MS Gothic", "Arial", "Liberation Sans" },
                 20);

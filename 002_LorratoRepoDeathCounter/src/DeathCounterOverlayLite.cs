@@ -280,6 +280,8 @@ namespace Lorrato.RepoDeathCounter
         private void CreateUi()
         {
             if (canvas != null) return;
+            // A rebuild after the canvas was destroyed frees the old texture and sprite first.
+            if (sprite != null) Destroy(sprite); if (pixel != null) Destroy(pixel);
             // The OS font is created from the first of these family names found on the system;
             // only a font created here is destroyed later, which is what ownsFont records.
             font = Font.CreateDynamicFontFromOSFont(new[] { "Yu Gothic UI", "Meiryo", "MS Gothic", "Arial", "Liberation Sans" }, 20);
