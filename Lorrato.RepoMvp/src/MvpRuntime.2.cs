@@ -12,6 +12,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -26,11 +27,8 @@ namespace Lorrato.RepoMvp
     sealed class MvpRuntime : MonoBehaviour, IOnEventCallback, IInRoomCallbacks
     {
         /// <summary>
-        /// Event codes that tell the four message kinds apart; every client must use the same
-        /// values. CloseoutSeconds is how long the host waits for guest reports after a level
-        /// closes.
+        /// How long the host waits for guest reports after a level closes.
         /// </summary>
-        const byte ReportEvent = 79, AwardEvent = 80, DeliveryEvent = 81, FriendlyFireEvent = 82;
         const float CloseoutSeconds = 4f;
         internal static MvpRuntime Active; internal static AwardDisplay LastDisplay;
         /// <summary>
@@ -106,9 +104,8 @@ namespace Lorrato.RepoMvp
                 // Must come first so a room change wipes the session before any round logic below
                 // reads it.
                 RefreshSessionScope();
-                bool online = PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode;
-                if (online && !registered) { PhotonNetwork.AddCallbackTarget(this); registered = true; }
-                else if (!online && registered) { PhotonNetwork.RemoveCallbackTarget(this); registered = false; }
+                if (Online && !registered) { PhotonNetwork.AddCallbackTarget(this); registered = true; }
+                else if (!Online && registered) { PhotonNetwork.RemoveCallbackTarget(this); registered = false; }
                 // A level counts as ready only when it is a gameplay level, differs from the scene
                 // just closed, is fully generated and has a local avatar. This stops the closing
                 // level from instantly starting another round.
@@ -140,7 +137,7 @@ namespace Lorrato.RepoMvp
         /// </summary>
         void RefreshSessionScope()
         {
-            Room room = PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode ? PhotonNetwork.CurrentRoom : null;
+            Room room = Online ? PhotonNetwork.CurrentRoom : null;
             if (scopeInitialized && observedRoom != room) ResetSession();
             observedRoom = room; scopeInitialized = true;
         }
@@ -252,8 +249,8 @@ namespace Lorrato.RepoMvp
             int amount = Math.Min(actualHpLoss, 200);
             if (Plugin.IsHost()) { RecordFriendlyFire(Plugin.Id(attacker), amount); return; }
             if (!Online || attacker.photonView == null || attacker.photonView.ViewID <= 0) return;
-            if (!PhotonNetwork.RaiseEvent(FriendlyFireEvent, MvpWire.CreateFriendlyFire(CurrentRoundToken(), attacker.photonView.ViewID, amount),
-                new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, ExitGames.Client.Photon.SendOptions.SendReliable))
+            if (!PhotonNetwork.RaiseEvent(MvpWire.FriendlyFireEventCode, MvpWire.CreateFriendlyFire(CurrentRoundToken(), attacker.photonView.ViewID, amount),
+                new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable))
                 Plugin.Log?.LogWarning("[MVP] Friendly-fire notice could not be sent");
         }
         /// <summary>
@@ -337,8 +334,8 @@ namespace Lorrato.RepoMvp
             if (targets.Length == 0) return;
             PhotonView view = Plugin.ExtractionView.GetValue(point) as PhotonView;
             if (view == null || view.ViewID <= 0) { Plugin.Log?.LogWarning("[MVP] ExtractionPoint had no PhotonView ID for delivery notice " + itemId); return; }
-            if (!PhotonNetwork.RaiseEvent(DeliveryEvent, MvpWire.CreateDelivery(CurrentRoundToken(), view.ViewID, itemId, rescue),
-                new RaiseEventOptions { TargetActors = targets }, ExitGames.Client.Photon.SendOptions.SendReliable))
+            if (!PhotonNetwork.RaiseEvent(MvpWire.DeliveryEventCode, MvpWire.CreateDelivery(CurrentRoundToken(), view.ViewID, itemId, rescue),
+                new RaiseEventOptions { TargetActors = targets }, SendOptions.SendReliable))
                 Plugin.Log?.LogWarning("[MVP] Could not announce extracted item " + itemId);
         }
         /// <summary>
@@ -385,10 +382,10 @@ namespace Lorrato.RepoMvp
                 closeoutDeadline = Time.realtimeSinceStartup + CloseoutSeconds;
                 // A guest reports through its avatar's view id, which the host maps back to a
                 // known participant.
-                if (!Plugin.IsHost() && avatar != null && avatar.photonView != null && avatar.photonView.ViewID > 0 && PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode)
+                if (!Plugin.IsHost() && avatar != null && avatar.photonView != null && avatar.photonView.ViewID > 0 && Online)
                 {
-                    if (!PhotonNetwork.RaiseEvent(ReportEvent, MvpWire.CreateReport(roundToken, avatar.photonView.ViewID, player),
-                        new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, ExitGames.Client.Photon.SendOptions.SendReliable))
+                    if (!PhotonNetwork.RaiseEvent(MvpWire.ReportEventCode, MvpWire.CreateReport(roundToken, avatar.photonView.ViewID, player),
+                        new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable))
                         Plugin.Log?.LogWarning("[MVP] Guest report could not be sent for " + levelName);
                 }
                 Plugin.Log?.LogInfo(string.Format("[MVP] Closed {0}: quota={1}, delivery receipts={2}, rooms={3:0}, valuables={4:0}, heal={5:0}, deaths={6}, damage={7}",
@@ -423,15 +420,15 @@ namespace Lorrato.RepoMvp
         /// Refreshes room scope first, then routes by code. Reports and friendly-fire notices are
         /// handled only on the host; awards and delivery notices only on guests.
         /// </summary>
-        public void OnEvent(ExitGames.Client.Photon.EventData photonEvent)
+        public void OnEvent(EventData photonEvent)
         {
             try
             {
                 RefreshSessionScope();
-                if (photonEvent.Code == ReportEvent && Plugin.IsHost()) ReceiveReport(photonEvent);
-                else if (photonEvent.Code == AwardEvent && !Plugin.IsHost()) ReceiveAward(photonEvent);
-                else if (photonEvent.Code == DeliveryEvent && !Plugin.IsHost()) ReceiveDelivery(photonEvent);
-                else if (photonEvent.Code == FriendlyFireEvent && Plugin.IsHost()) ReceiveFriendlyFire(photonEvent);
+                if (photonEvent.Code == MvpWire.ReportEventCode && Plugin.IsHost()) ReceiveReport(photonEvent);
+                else if (photonEvent.Code == MvpWire.AwardEventCode && !Plugin.IsHost()) ReceiveAward(photonEvent);
+                else if (photonEvent.Code == MvpWire.DeliveryEventCode && !Plugin.IsHost()) ReceiveDelivery(photonEvent);
+                else if (photonEvent.Code == MvpWire.FriendlyFireEventCode && Plugin.IsHost()) ReceiveFriendlyFire(photonEvent);
             }
             catch (Exception e) { Plugin.Log?.LogError("[MVP] Photon event: " + e); }
         }
@@ -439,7 +436,7 @@ namespace Lorrato.RepoMvp
         /// Guest side of a delivery. It only accepts notices sent by the current master client and
         /// tied to the current level, and always stores exactly one receipt per accepted item.
         /// </summary>
-        void ReceiveDelivery(ExitGames.Client.Photon.EventData photonEvent)
+        void ReceiveDelivery(EventData photonEvent)
         {
             if (!sessionActive || closing || PhotonNetwork.MasterClient == null || photonEvent.Sender != PhotonNetwork.MasterClient.ActorNumber ||
                 !MvpWire.TryReadDelivery(photonEvent.CustomData, CurrentRoundToken(), out int pointId, out int itemId, out bool rescue)) return;
@@ -484,7 +481,7 @@ namespace Lorrato.RepoMvp
         /// the deadline, only when the view id maps to a participant owned by the sending actor,
         /// and only once per Steam id.
         /// </summary>
-        void ReceiveReport(ExitGames.Client.Photon.EventData photonEvent)
+        void ReceiveReport(EventData photonEvent)
         {
             if (!closing || Time.realtimeSinceStartup > closeoutDeadline + 1f || !MvpWire.TryReadReport(photonEvent.CustomData, roundToken, roundSeconds, out int viewId, out PlayerRoundStats received) ||
                 !participantsByView.TryGetValue(viewId, out Participant participant) || participant.ActorNumber != photonEvent.Sender) return;
@@ -500,7 +497,7 @@ namespace Lorrato.RepoMvp
         /// Host side of a guest's friendly-fire notice: the view id names the attacker, and the
         /// sender is the hurt player.
         /// </summary>
-        void ReceiveFriendlyFire(ExitGames.Client.Photon.EventData photonEvent)
+        void ReceiveFriendlyFire(EventData photonEvent)
         {
             if (!sessionActive || closing || !MvpWire.TryReadFriendlyFire(photonEvent.CustomData, CurrentRoundToken(), out int viewId, out int amount)) return;
             // An unknown attacker view or sender triggers a fresh snapshot before checking again.
@@ -562,7 +559,7 @@ namespace Lorrato.RepoMvp
             {
                 PlayerRoundStats player = score.Player; int actor = player.ActorNumber;
                 // Offline, every player counts as host.
-                bool isHost = !(PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode) || PhotonNetwork.MasterClient?.ActorNumber == actor;
+                bool isHost = !Online || PhotonNetwork.MasterClient?.ActorNumber == actor;
                 Plugin.Log?.LogInfo($"[MVP] Score actor={actor}, host={isHost}, name={SafeName(player.Name, 32)}: " +
                     $"raw(haul={player.Hauling:0.##}, rooms={player.RoomScouting:0.##}, valuables={player.ValuableDiscovery:0.##}, " +
                     $"rescue={player.Rescue:0.##}, heal={player.HealSupport:0.##}, " +
@@ -660,16 +657,16 @@ namespace Lorrato.RepoMvp
         /// </summary>
         void BroadcastAward(int[] targets = null)
         {
-            if (LastDisplay == null || !PhotonNetwork.InRoom || PhotonNetwork.OfflineMode) return;
+            if (LastDisplay == null || !Online) return;
             RaiseEventOptions options = targets != null ? new RaiseEventOptions { TargetActors = targets } : new RaiseEventOptions { Receivers = ReceiverGroup.Others };
-            if (!PhotonNetwork.RaiseEvent(AwardEvent, MvpWire.CreateAward(LastDisplay), options, ExitGames.Client.Photon.SendOptions.SendReliable)) Plugin.Log?.LogWarning("[MVP] Award result could not be broadcast");
+            if (!PhotonNetwork.RaiseEvent(MvpWire.AwardEventCode, MvpWire.CreateAward(LastDisplay), options, SendOptions.SendReliable)) Plugin.Log?.LogWarning("[MVP] Award result could not be broadcast");
         }
         /// <summary>
         /// Ignored while a round is still being collected, from anyone but the master client, or
         /// when the reader rejects it for this client's round token. Applying it also ends this
         /// guest's closing phase.
         /// </summary>
-        void ReceiveAward(ExitGames.Client.Photon.EventData photonEvent)
+        void ReceiveAward(EventData photonEvent)
         {
             if (sessionActive || PhotonNetwork.MasterClient == null || photonEvent.Sender != PhotonNetwork.MasterClient.ActorNumber || !MvpWire.TryReadAward(photonEvent.CustomData, roundToken, out AwardDisplay display)) return;
             ApplyDisplay(display); closing = false;
@@ -683,8 +680,8 @@ namespace Lorrato.RepoMvp
         /// finalize.
         /// </summary>
         public void OnPlayerLeftRoom(Player otherPlayer) { if (sessionActive) participantDeparted = true; }
-        public void OnRoomPropertiesUpdate(ExitGames.Client.Photon.Hashtable propertiesThatChanged) { }
-        public void OnPlayerPropertiesUpdate(Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps) { }
+        public void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
+        public void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
         /// <summary>
         /// A host change during a level marks its result incomplete. If this client now hosts
         /// mid-closeout, it gets a fresh window before finalizing; any new host rebroadcasts the

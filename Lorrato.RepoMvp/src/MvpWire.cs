@@ -36,10 +36,10 @@ namespace Lorrato.RepoMvp
 
         internal static object[] CreateReport(string token, int viewId, PlayerRoundStats stats)
         {
-            // At most 4096 receipts are sent, the same limit TryReadReport enforces; values are
-            // read from the dictionary in the same key order, so ids and values stay paired by
+            // At most MaxDeliveryReceipts are sent, the same limit TryReadReport enforces; values
+            // are read from the dictionary in the same key order, so ids and values stay paired by
             // index.
-            var receipts = stats.DeliveryReceipts?.Keys.Take(4096).ToArray() ?? Array.Empty<int>();
+            var receipts = stats.DeliveryReceipts?.Keys.Take(MvpMeasurements.MaxDeliveryReceipts).ToArray() ?? Array.Empty<int>();
             var values = receipts.Select(id => stats.DeliveryReceipts[id]).ToArray();
             // Thirteen elements whose positions must match the indices TryReadReport checks.
             return new object[]
@@ -64,7 +64,7 @@ namespace Lorrato.RepoMvp
                 || values[7] is not int deaths || values[8] is not int taken
                 || values[9] is not float participation || values[10] is not bool alive
                 || values[11] is not int[] deliveredIds || values[12] is not float[] deliveredValues
-                || deliveredIds.Length != deliveredValues.Length || deliveredIds.Length > 4096
+                || deliveredIds.Length != deliveredValues.Length || deliveredIds.Length > MvpMeasurements.MaxDeliveryReceipts
                 || !Finite(rooms) || !Finite(valuable) || !Finite(heal) || heal < 0
                 || !Finite(downed) || !Finite(participation) || participation <= 0
                 || !Finite(roundSeconds) || roundSeconds < 0) return false;
@@ -75,7 +75,7 @@ namespace Lorrato.RepoMvp
                 // One bad or repeated receipt id discards the entire report, not just that entry;
                 // accepted values are capped at 20.
                 if (id <= 0 || !MvpMeasurements.ValidUnits(value) || receipts.ContainsKey(id)) return false;
-                receipts.Add(id, Math.Min(20, value));
+                receipts.Add(id, Math.Min(MvpMeasurements.MaxDeliveryUnits, value));
             }
             // Time fields may exceed the round length by five seconds, so a 300-second round
             // clamps downed and participation time to 305.
