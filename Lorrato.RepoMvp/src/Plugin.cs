@@ -21,7 +21,6 @@ using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.UI;
-using UW = UnityEngine.Object;
 
 namespace Lorrato.RepoMvp;
 
@@ -128,14 +127,13 @@ internal static class MvpLocalization
         // Builds a fresh AwardDisplay and leaves the source unchanged. Highlight is rewritten in
         // both languages, and Total, Place, TitleKey, GameOver, RoundToken and Sequence pass
         // through. A null Players array would throw in Select.
-        var resolver = levelNameResolver;
         return new AwardDisplay
         {
-            Level          = japanese ? LocalizeLevelName(source.Level, source.RoundToken, resolver) : source.Level,
-            Mvp            = japanese ? LocalizeMvpLine(source.Mvp)                                  : source.Mvp,
+            Level          = japanese ? LocalizeLevelName(source.Level, source.RoundToken, levelNameResolver) : source.Level,
+            Mvp            = japanese ? LocalizeMvpLine(source.Mvp)                                           : source.Mvp,
             Highlight      = LocalizeHighlight(source.Highlight, japanese),
-            ScoreDetails   = japanese ? LocalizeScoreDetails(source.ScoreDetails)                    : source.ScoreDetails,
-            Rankings       = japanese ? LocalizeRankings(source.Rankings)                            : source.Rankings,
+            ScoreDetails   = japanese ? LocalizeScoreDetails(source.ScoreDetails)                             : source.ScoreDetails,
+            Rankings       = japanese ? LocalizeRankings(source.Rankings)                                     : source.Rankings,
             Players        = source.Players.Select(player => new AwardPlayerRow(
                                 player.Place,
                                 japanese ? LocalizePlayerName(player.Name)  : player.Name,
