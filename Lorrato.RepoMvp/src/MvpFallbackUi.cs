@@ -9,6 +9,7 @@
  * OnDestroy releases the texture, sprite and any font that Build created.
  */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -33,6 +34,10 @@ namespace Lorrato.RepoMvp
         /// </summary>
         private const float UiPollSeconds = 0.5f;
         private const int PlayersPerPage = 5;
+        /// <summary>
+        /// Category entries that fit on one details line before FormatCategoryLines breaks it.
+        /// </summary>
+        private const int CategoriesPerLine = 4;
         private const float RowHeight = 66f;
         private const float PanelWidth = 566f;
         private static readonly KeyboardShortcut PreviousPage = new KeyboardShortcut(KeyCode.PageUp);
@@ -253,13 +258,12 @@ namespace Lorrato.RepoMvp
                         japanese ? "[{0}] 詳細表示" : "[{0}] Full board",
                         Plugin.detailsKey.Value.MainKey));
             object[] args = { result?.Level ?? "", result?.Mvp ?? "", highlight };
-            MethodInfo compact = bridge;
             ParameterInfo[] parameters = bridge.GetParameters();
             if (parameters.Length == 5)
                 args = new object[] { args[0], args[1], args[2],
                     result?.ScoreDetails ?? "",
                     result?.Rankings ?? "" };
-            compact.Invoke(null, args);
+            bridge.Invoke(null, args);
         }
 
         /// <summary>
@@ -366,8 +370,8 @@ namespace Lorrato.RepoMvp
         private static string FormatCategoryLines(string details)
         {
             string[] parts = details.Split(new[] { "   " }, StringSplitOptions.RemoveEmptyEntries);
-            System.Collections.Generic.List<string> positive = new System.Collections.Generic.List<string>(parts.Length);
-            System.Collections.Generic.List<string> penalties = new System.Collections.Generic.List<string>(parts.Length);
+            List<string> positive = new List<string>(parts.Length);
+            List<string> penalties = new List<string>(parts.Length);
             string[] values = new string[parts.Length];
             for (int i = 0; i < parts.Length; i++)
             {
@@ -377,20 +381,19 @@ namespace Lorrato.RepoMvp
                 if (penalty) penalties.Add(values[i]);
                 else positive.Add(values[i]);
             }
-            if (parts.Length <= PlayersPerPage - 1)
+            if (parts.Length <= CategoriesPerLine)
                 return string.Join("   ", values);
             if (positive.Count > 0 && penalties.Count > 0)
             {
                 int first = Math.Min(5, positive.Count);
                 string firstLine = string.Join("   ", positive.GetRange(0, first));
-                System.Collections.Generic.List<string> secondParts =
-                    new System.Collections.Generic.List<string>(positive.Count - first + penalties.Count);
+                List<string> secondParts = new List<string>(positive.Count - first + penalties.Count);
                 for (int i = first; i < positive.Count; i++) secondParts.Add(positive[i]);
                 secondParts.AddRange(penalties);
                 return firstLine + "\n" + string.Join("   ", secondParts);
             }
-            return string.Join("   ", values, 0, PlayersPerPage - 1) + "\n" +
-                string.Join("   ", values, PlayersPerPage - 1, values.Length - (PlayersPerPage - 1));
+            return string.Join("   ", values, 0, CategoriesPerLine) + "\n" +
+                string.Join("   ", values, CategoriesPerLine, values.Length - CategoriesPerLine);
         }
 
         /// <summary>
