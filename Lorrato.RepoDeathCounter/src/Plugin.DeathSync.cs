@@ -155,7 +155,7 @@ namespace Lorrato.RepoDeathCounter
                 }
 
                 Component avatar = view.GetComponent("PlayerAvatar");
-                if (avatar == null || !Plugin.TryGetPlayerIdentity(avatar, out string remoteSteam, out string remoteName, out int remoteViewId))
+                if (avatar == null || !Plugin.TryGetPlayerIdentity(avatar, out string remoteSteam, out string remoteName, out int _))
                 {
                     Plugin.TrackerErr("[DeathCounter] Rejected a death report without a resolvable PlayerAvatar identity.");
                     return;
