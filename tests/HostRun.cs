@@ -36,8 +36,8 @@ namespace Tests
             string directory = Directory.CreateTempSubdirectory("host-").FullName;
             foreach (var (path, text) in files)
             {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(directory, path)));
-                File.WriteAllText(System.IO.Path.Combine(directory, path), text);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(directory, path)));
+                File.WriteAllText(Path.Combine(directory, path), text);
             }
             return directory;
         }
